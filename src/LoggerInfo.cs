@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Security.Permissions;
-using torneTec.Common.MessageHandler.Globalization;
 
 namespace torneTec.Common.MessageHandler
 {

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.Security.Permissions;
-using torneTec.Common.MessageHandler.Globalization;
 
 // Implementation of the message logging support.
 namespace torneTec.Common.MessageHandler

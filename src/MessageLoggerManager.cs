@@ -7,7 +7,6 @@ using System.IO;
 using System.Security.Permissions;
 using System.Text.RegularExpressions;
 using System.Threading;
-using torneTec.Common.MessageHandler.Globalization;
 
 namespace torneTec.Common.MessageHandler
 {
@@ -188,8 +187,7 @@ namespace torneTec.Common.MessageHandler
 				}
 			}
 
-            // Returns null when the resource has no entry for this severity.
-            return Properties.Resources.ResourceManager.GetString(severity.ToString (), language);
+            return Properties.Resources.ResourceManager.GetString(severity.ToString (), language) ?? severity.ToString ();
 		}
 
 		/// <summary>

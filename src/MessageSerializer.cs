@@ -69,10 +69,8 @@ namespace torneTec.Common.MessageHandler
                 foreach (IMessage message in messages)
                 {
                     DoSerializeMessage(message, writer);
+                    writer.WriteEndElement();
                 }
-                // Only the last Message element is closed here; earlier ones are closed by the
-                // writer as the next one starts.
-                writer.WriteEndElement();
                 writer.Flush();
             }
         }
@@ -223,7 +221,7 @@ namespace torneTec.Common.MessageHandler
                         if (message != null)
                         {
                             messages.Add(message);
-                            knowMessageMap.Add(messageGuid, message);
+                            knowMessageMap[messageGuid] = message;
                         }
                     }
                 }

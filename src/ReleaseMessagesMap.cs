@@ -100,7 +100,7 @@ namespace torneTec.Common.MessageHandler
                     foreach (KeyValuePair<IProxyMessageInfo, int> kv in unprocessedMap)
                     {
                         QueryMessage queryMessage = msgContainer.GetMessage(kv.Key);
-                        if (queryMessage.QueryResult == QueryResult.Found)
+                        if (queryMessage.QueryResult == QueryResult.MessageFound)
                         {
                             IMessageRefCount message = queryMessage.Message as IMessageRefCount;
                             // The weight is subtracted from the message's reference count; at zero
@@ -111,7 +111,7 @@ namespace torneTec.Common.MessageHandler
                                 msgContainer.Remove(kv.Key.Id);
                             }
                         }
-                        else if (queryMessage.QueryResult == QueryResult.None)
+                        else if (queryMessage.QueryResult == QueryResult.MessageQueryTimeout)
                         {
                             // Messages not yet in the container keep their counts for the next
                             // timer pass instead of being lost.

@@ -270,7 +270,7 @@ namespace torneTec.Common.MessageHandler
         {
             get 
             {
-                return DialogResultCode.NONE;
+                return DialogResultCode.None;
             }
             set 
             {
