@@ -1,7 +1,12 @@
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using torneTec.Common.MessageHandler;
 using torneTec.Common.MessageHandler.Storage;
+using torneTec.Common.MessageResourceHandler;
 using Xunit;
 
 namespace torneTec.Common.MessageHandler.Tests
@@ -41,8 +46,67 @@ namespace torneTec.Common.MessageHandler.Tests
             service.SubmitMessage(Storage(FileMissing, "a.txt"), English, true, false);
 
             Assert.Contains(new string('=', 70), ReadLog(Path.Combine(this.Folder, "app_old.log")));
+            Assert.Contains(new string('=', 70), ReadLog(Path.Combine(this.Folder, "app_eng_old.log")));
+            Assert.DoesNotContain(new string('=', 70), ReadLog(this.EnglishLogFile));
             Assert.DoesNotContain(new string('=', 70), ReadLog(this.LogFile));
             Assert.Contains("File a.txt is missing.", ReadLog(this.LogFile));
+        }
+
+        [Fact]
+        public void ProductBannersAreWrittenAndAnnounced()
+        {
+            MessageService service = this.StartRemote();
+            var events = new List<string>();
+            var done = new CountdownEvent(2);
+            service.ProductConnected += (sender, e) =>
+            {
+                lock (events)
+                {
+                    events.Add("connected " + e.ProductName + " " + e.ProcessId);
+                }
+                done.Signal();
+            };
+            service.ProductDisconnected += (sender, e) =>
+            {
+                lock (events)
+                {
+                    events.Add("disconnected " + e.ProductName + " " + e.ProcessId);
+                }
+                done.Signal();
+            };
+
+            service.WriteProductHeader("Product", "Description", 42);
+            service.WriteProductTerminator("Product", "Description", 42);
+
+            Assert.True(done.Wait(5000));
+            Assert.Equal(new[] { "connected Product 42", "disconnected Product 42" }, events.OrderBy(item => item));
+            string log = ReadLog(this.LogFile).Replace("\r", string.Empty);
+            Assert.Contains(new string('=', 70) + "\nProduct\nDescription\n", log);
+            Assert.Contains("(42)\n" + new string('=', 70), log);
+            Assert.Contains(new string('#', 70) + "\nProduct\nDescription\n", log);
+            Assert.Contains("(42)\n" + new string('#', 70), log);
+        }
+
+        [Fact]
+        public void FirstLanguageGetsDefaultFileAndEnglishItsOwn()
+        {
+            ITextResourceContainer resources = TextResourceContainerFactory.Create();
+            resources.AddResourcePath(this.ResourceFolder, SearchOption.TopDirectoryOnly);
+            IMessage message = new MessageFactory(resources).CreateMessage(Storage(FileMissing, "a.txt"), null);
+
+            foreach (CultureInfo first in new[] { German, English })
+            {
+                using (var manager = new MessageLoggerManager(Path.Combine(this.Folder, first.Name + ".log"), 500))
+                {
+                    manager.AddDefaultLogger(Process.GetCurrentProcess().Id, first);
+                    manager.LogMessage(message);
+                }
+            }
+
+            Assert.Contains("Datei a.txt fehlt.", ReadLog(Path.Combine(this.Folder, "de-DE.log")));
+            Assert.Contains("File a.txt is missing.", ReadLog(Path.Combine(this.Folder, "de-DE_eng.log")));
+            Assert.Contains("File a.txt is missing.", ReadLog(Path.Combine(this.Folder, "en-US.log")));
+            Assert.Contains("File a.txt is missing.", ReadLog(Path.Combine(this.Folder, "en-US_eng.log")));
         }
     }
 }

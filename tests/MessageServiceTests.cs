@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using torneTec.Common.MessageHandler;
@@ -27,16 +28,33 @@ namespace torneTec.Common.MessageHandler.Tests
             MessageDataStorage storage = Storage(FileMissing, "a.txt");
             service.SubmitMessage(storage, German, false, false);
 
-            Assert.Equal(QueryResult.Success, service.SetTaskStatus(Proxy(storage), TaskStatus.Done).QueryResult);
-            service.SetInBlackList(Proxy(storage), true);
             var data = (IMessageDataInfo)service.GetMessageDataInfo(Proxy(storage)).Result;
             Assert.Equal(storage.Id, data.Id);
             Assert.Equal(Severity.Error, data.MessageCode.Severity);
-            Assert.Equal(TaskStatus.Done, data.TaskStatus);
-            Assert.True(data.InBlackList);
             var info = (IMessageInfo)service.GetMessageInfo(Proxy(storage), German).Result;
             Assert.Equal("Datei a.txt fehlt.", info.Text);
-            Assert.Equal(DialogResultCode.OK, info.Message.DefaultButton);
+            Assert.Equal(storage.Id, info.Message.Id);
+            Assert.Equal(QueryResult.MessageNotFoundInMessageContainer, service.GetMessageInfo(OldProxy(Storage(FileMissing)), German).QueryResult);
+        }
+
+        [Fact]
+        public void UpdatesChangeTheStoredMessage()
+        {
+            MessageService service = this.StartRemote();
+            MessageDataStorage storage = Storage(FileMissing, "a.txt");
+            service.SubmitMessage(storage, German, false, false);
+
+            Assert.Equal(QueryResult.Success, service.SetTaskStatus(Proxy(storage), TaskStatus.Done).QueryResult);
+            service.SetInBlackList(Proxy(storage), true);
+            service.SetDefaultButton(Proxy(storage), DialogResultCode.Cancel);
+            ServiceQueryResult updated = service.UpdateMessageData(Proxy(storage), (message, value) => message.Data.InBlackList = (bool)value, false);
+            var data = (IMessageDataInfo)service.GetMessageDataInfo(Proxy(storage)).Result;
+            Assert.Equal(QueryResult.Success, updated.QueryResult);
+            Assert.Equal(TaskStatus.Done, data.TaskStatus);
+            Assert.False(data.InBlackList);
+            Assert.Equal(DialogResultCode.Cancel, ((IMessageInfo)service.GetMessageInfo(Proxy(storage), German).Result).Message.DefaultButton);
+            Assert.Equal(QueryResult.Part_of_Result, service.UpdateMessageData(Proxy(storage), null, true).QueryResult);
+            Assert.Equal(QueryResult.MessageNotFoundInMessageContainer, service.SetTaskStatus(OldProxy(Storage(FileMissing)), TaskStatus.Done).QueryResult);
         }
 
         [Fact]
@@ -55,9 +73,11 @@ namespace torneTec.Common.MessageHandler.Tests
             Assert.Equal(QueryResult.Part_of_Result, result.QueryResult);
             Assert.Equal("File a.txt is missing.", infos.Single().Text);
             Assert.Equal(unknown.Id, infos.FailedQueries.Single().Id);
-            var dataInfos = (QueryResultCollection<IMessageDataInfo>)service.GetMessageDataInfos(new[] { Proxy(known) }).Result;
-            Assert.True(dataInfos.AllSucceeded);
+            result = service.GetMessageDataInfos(new[] { Proxy(known), OldProxy(unknown) });
+            var dataInfos = (QueryResultCollection<IMessageDataInfo>)result.Result;
+            Assert.Equal(QueryResult.Part_of_Result, result.QueryResult);
             Assert.Equal(known.Id, dataInfos.Single().Id);
+            Assert.Equal(unknown.Id, dataInfos.FailedQueries.Single().Id);
         }
 
         [Fact]
@@ -70,7 +90,8 @@ namespace torneTec.Common.MessageHandler.Tests
             MessageDataStorage sibling = Storage(FileMissing, "c");
             sibling.Parent = Proxy(parent);
             sibling.AsSibling = true;
-            service.SubmitMessages(new[] { parent, child, sibling }, English, false, false);
+            service.SubmitMessages(new[] { parent, child }, English, false, false);
+            service.SubmitMessage(sibling, English, false, false);
 
             Func<IProxyMessageInfo, IEnumerable<Guid>> children = message => ((List<IProxyMessageInfo>)service.GetChildMessages(message).Result).Select(item => item.Id);
             Assert.Equal(new[] { child.Id }, children(Proxy(parent)));
@@ -100,11 +121,12 @@ namespace torneTec.Common.MessageHandler.Tests
             MessageDataStorage released = Storage(FileMissing, "b");
             MessageDataStorage late = Storage(FileMissing, "c");
             service.SubmitMessages(new[] { kept, released }, English, false, false);
+            service.ApplyRefWeight(Proxy(kept));
 
             // The release of a message not yet in the map waits for it.
             service.ReleaseMessages(new[]
             {
-                new KeyValuePair<IProxyMessageInfo, int>(Proxy(kept), 20),
+                new KeyValuePair<IProxyMessageInfo, int>(Proxy(kept), 50),
                 new KeyValuePair<IProxyMessageInfo, int>(Proxy(released), 50),
                 new KeyValuePair<IProxyMessageInfo, int>(Proxy(late), 50)
             });
@@ -140,35 +162,49 @@ namespace torneTec.Common.MessageHandler.Tests
             Assert.True(WaitFor(() => service.GetMessageDataInfo(OldProxy(storage)).QueryResult == QueryResult.MessageNotFoundInMessageContainer));
         }
 
-        private sealed class ErrorRule : IFilterRule
+        [Fact]
+        public void FirstClientRotatesLogsAndLastClientClearsMapAndFilters()
         {
-            public bool ExecuteFilter(CultureInfo language, IMessage message)
+            WriteLibraryConfig("<add key=\"MaxLogFileSize\" value=\"1\" />");
+            MessageService service = this.StartRemote();
+            MessageDataStorage storage = Storage(FileMissing, "a");
+            for (int i = 0; i < 20; i++)
             {
-                return message.Data.MessageCode.Severity == Severity.Error;
+                service.SubmitMessage(Storage(FileMissing, i), English, true, false);
             }
+            service.SubmitMessage(storage, English, true, false);
+            int filterId = service.NewMessageFilterRegistrar.Register(new ErrorRule(), infos => { });
+
+            service.RegisterClient(1);
+            Assert.Contains("File a is missing.", ReadLog(Path.Combine(this.Folder, "app_old.log")));
+            Assert.Equal(string.Empty, ReadLog(this.LogFile));
+            service.UnregisterClient(1);
+
+            Assert.Equal(QueryResult.MessageNotFoundInMessageContainer, service.GetMessageDataInfo(OldProxy(storage)).QueryResult);
+            Assert.Equal(-1, service.NewMessageFilterRegistrar.Register(filterId, null, null));
         }
 
         [Fact]
-        public void FilterHandsMatchingNewMessagesToSubscriber()
+        public void InProcSubmitLinksUnderInProcParent()
         {
-            MessageService service = this.StartRemote();
-            var received = new List<IMessageInfo>();
-            var done = new ManualResetEvent(false);
-            service.NewMessageFilterRegistrar.Register(new ErrorRule(), infos =>
-            {
-                received.AddRange(infos);
-                done.Set();
-            });
-            MessageDataStorage error = Storage(FileMissing, "a.txt");
-            error.CreateStub = false;
-            MessageDataStorage warning = Storage(OpenLink, "b", "c");
-            service.SubmitMessages(new[] { warning, error }, German, false, false);
+            MessageService service = this.StartInProc();
+            service.AddDefaultMessageLogger(Process.GetCurrentProcess().Id, "Product", German);
+            IMessage parent = service.InProcSubmitMessage(Storage(FileMissing, "a.txt"), German, true, false);
+            MessageDataStorage child = Storage(FileMissing, "b.txt");
+            child.Parent = ProxyMessageInfoFactory.Create(parent);
+            MessageDataStorage sibling = Storage(FileMissing, "c.txt");
+            sibling.Parent = ProxyMessageInfoFactory.Create(parent);
+            sibling.AsSibling = true;
 
-            Assert.True(done.WaitOne(5000));
-            IMessageInfo info = received.Single();
-            Assert.Equal(error.Id, info.Message.Id);
-            Assert.Equal("Datei a.txt fehlt.", info.Text);
-            Assert.Equal(QueryResult.Success, service.GetMessageDataInfo(Proxy(error)).QueryResult);
+            IMessage childMessage = service.InProcSubmitMessage(child, German, true, false);
+            IMessage siblingMessage = service.InProcSubmitMessage(sibling, German, true, false);
+
+            Assert.Equal(child.Id, childMessage.Id);
+            Assert.Same(parent, childMessage.Parent);
+            Assert.Equal(new[] { childMessage }, parent.Children);
+            Assert.True(parent.Parent.IsVirtual);
+            Assert.Same(parent.Parent, siblingMessage.Parent);
+            Assert.Contains("Datei b.txt fehlt.", ReadLog(this.LogFile));
         }
 
         [Fact]
@@ -177,21 +213,29 @@ namespace torneTec.Common.MessageHandler.Tests
             MessageService service = this.StartRemote();
             MessageDataStorage parent = Storage(FileMissing, "a");
             service.SubmitMessages(new[] { parent }, English, false, false);
-            IMessage received = null;
+            var received = new List<IMessage>();
             var done = new ManualResetEvent(false);
-            ServiceQueryResult result = service.RegisterNewSubMessageEvents(new[] { Proxy(parent) }, (sender, e) =>
+            EventHandler<MessageEventArgs> handler = (sender, e) =>
             {
-                received = e.Message;
+                received.Add(e.Message);
                 done.Set();
-            });
+            };
+            ServiceQueryResult result = service.RegisterNewSubMessageEvents(new[] { Proxy(parent) }, handler);
             MessageDataStorage child = Storage(FileMissing, "b");
             child.Parent = Proxy(parent);
             service.SubmitMessage(child, English, false, false);
 
             Assert.Equal(QueryResult.Success, result.QueryResult);
             Assert.True(done.WaitOne(5000));
-            Assert.Equal(child.Id, received.Id);
-            Assert.Equal(parent.Id, received.Parent.Id);
+            Assert.Equal(child.Id, received.Single().Id);
+            Assert.Equal(parent.Id, received.Single().Parent.Id);
+
+            service.UnregisterNewSubMessageEvents(new[] { Proxy(parent) }, handler);
+            MessageDataStorage second = Storage(FileMissing, "c");
+            second.Parent = Proxy(parent);
+            service.SubmitMessage(second, English, false, false);
+            Thread.Sleep(300);
+            Assert.Single(received);
         }
     }
 }

@@ -25,6 +25,11 @@ namespace torneTec.Common.MessageHandler.Tests
         protected static readonly CultureInfo German = new CultureInfo("de-DE");
         protected static readonly CultureInfo English = new CultureInfo("en-US");
 
+        /// <summary>
+        /// The library's own configuration file, which the service reads beside its assembly.
+        /// </summary>
+        private static readonly string LibraryConfig = typeof(MessageService).Assembly.Location + ".config";
+
         protected ServiceFixture()
         {
             this.Folder = Path.Combine(Path.GetTempPath(), "mh-" + Guid.NewGuid().ToString("N"));
@@ -81,6 +86,14 @@ namespace torneTec.Common.MessageHandler.Tests
                 "<MessageResource MainModuleNumber=\"10\" SubModuleNumber=\"2\" " + attributes + ">" + messages + "</MessageResource>");
         }
 
+        /// <summary>
+        /// Writes the library's own configuration file with the given appSettings; Dispose deletes it.
+        /// </summary>
+        protected static void WriteLibraryConfig(string appSettings)
+        {
+            File.WriteAllText(LibraryConfig, "<configuration><appSettings>" + appSettings + "</appSettings></configuration>");
+        }
+
         protected static MessageDataStorage Storage(ulong code, params object[] values)
         {
             var parameters = new List<IParameterListItem>();
@@ -99,6 +112,17 @@ namespace torneTec.Common.MessageHandler.Tests
         protected static IProxyMessageInfo Proxy(IMessageDataStorage storage)
         {
             return new ProxyMessageInfo(storage.Id, storage.Data.TimeStamp);
+        }
+
+        /// <summary>
+        /// Lets messages of severity Error pass.
+        /// </summary>
+        protected sealed class ErrorRule : IFilterRule
+        {
+            public bool ExecuteFilter(CultureInfo language, IMessage message)
+            {
+                return message.Data.MessageCode.Severity == Severity.Error;
+            }
         }
 
         /// <summary>
@@ -135,6 +159,7 @@ namespace torneTec.Common.MessageHandler.Tests
             {
                 this.Service.Dispose();
             }
+            File.Delete(LibraryConfig);
             try
             {
                 Directory.Delete(this.Folder, true);
