@@ -143,14 +143,14 @@ namespace torneTec.Common.MessageHandler
                 {
                     result = clientMap.Remove(processId);
                     tracer.TraceMessage("RemoveClient {0}. Clients #{1}", processId, clientMap.Count);
-                }
-            }
 
-            // Read outside the lock, and it fires even when the id was unknown, so
-            // LastClientRemoved can fire again while the map is already empty.
-            if (clientMap.Count == 0)
-            {
-                this.OnLastClientRemoved();
+                    // Raised inside the lock, as FirstClientRegistered is, and only when the last
+                    // known client leaves.
+                    if (clientMap.Count == 0)
+                    {
+                        this.OnLastClientRemoved();
+                    }
+                }
             }
 
             return result;

@@ -294,8 +294,9 @@ namespace torneTec.Common.MessageHandler
             string additionalMessageInfos = string.Empty;
 
             int childNumber = 1;
-            foreach (IMessage m in children)
-                additionalMessageInfos += string.Format ("[C{0}={1}]", childNumber++, m);
+            lock (children)
+                foreach (IMessage m in children)
+                    additionalMessageInfos += string.Format ("[C{0}={1}]", childNumber++, m);
 
             return String.Format (CultureInfo.InvariantCulture, "Id={0}|RefCount={1}|ParentId={2}|Button={3}|Data={4}|Children=[{5}]", id, refCount, parent != null ? parent.Id : Guid.Empty, defaultButton, messageData, additionalMessageInfos);
         }

@@ -190,9 +190,10 @@ namespace torneTec.Common.MessageHandler
                     }
                 }                    
             }
-            // Reads idata without a null check, so the guard above does not prevent a
-            // NullReferenceException when Data is null.
-            result = new VirtualRootNode(data.Id, idata.TimeStamp, idata.ProcessId, idata.ThreadId, idata); 
+            // Without data the virtual root gets the values and stack id of a new one.
+            result = idata != null
+                ? new VirtualRootNode(data.Id, idata.TimeStamp, idata.ProcessId, idata.ThreadId, idata)
+                : this.CreateVirtualMessage(data.Id, DateTime.Now, this.processId, Thread.CurrentThread.ManagedThreadId);
             return result;
         }
         #endregion IMessageFactory Members

@@ -452,6 +452,8 @@ namespace torneTec.Common.MessageHandler
                 lock (this.lockObject)
                 {
                     list.Remove(processId);
+                    // Closes the files that no other process uses, as RemoveAllLoggers does.
+                    loggers.Remove(processId);
                 }
             }
         }

@@ -56,7 +56,7 @@ namespace torneTec.Common.MessageHandler
 
         /// <summary>
         /// Walks the whole key tree depth first; every value under any key named "Resources", at
-        /// any depth, is taken as a folder path.
+        /// any depth, is taken as a folder path. Each key is closed once it has been walked.
         /// </summary>
         private static IEnumerable<string> GetResourceDirectoriesFromRegistry(RegistryKey subkey)
         {
@@ -85,6 +85,7 @@ namespace torneTec.Common.MessageHandler
 
                     list.AddRange(GetResourceDirectoriesFromRegistry(subkey));
                 }
+                curKey.Close();
             }
 
             return list;

@@ -195,6 +195,9 @@ namespace torneTec.Common.MessageHandler
                 {
                     if (reader.MoveToAttribute("Code"))
                         messageData = DeserializeData(reader);
+                    else
+                        // A message written without data is read back as a virtual message.
+                        messageData = MessageDataFactory.CreateData(virtualCode, null, null, null, 0, DateTime.Now, 0) as MessageData;
 
                     IMessage messageParent;
                     // Only parents read earlier in the file or passed in are found; otherwise the
@@ -223,6 +226,12 @@ namespace torneTec.Common.MessageHandler
                             messages.Add(message);
                             knowMessageMap[messageGuid] = message;
                         }
+                    }
+                    else
+                    {
+                        // A skipped message stands for its parent, so its descendants are skipped
+                        // too instead of being read as roots.
+                        knowMessageMap[messageGuid] = messageParent;
                     }
                 }
             } while (reader.ReadToNextSibling("Message"));

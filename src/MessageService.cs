@@ -177,8 +177,8 @@ namespace torneTec.Common.MessageHandler
         }
 
         /// <summary>
-        /// Completes in-process setup once: the flag is set under the lock, so concurrent first
-        /// callers run the rest only once.
+        /// Completes in-process setup once: it runs under the lock, so concurrent first callers
+        /// wait until it is done and run it only once.
         /// </summary>
         private void InProcessFinalInitialization()
         {
@@ -186,41 +186,41 @@ namespace torneTec.Common.MessageHandler
             {
                 if (initialized) return;
                 initialized = true;
-            }
 
-            // Loggers are rotated before the startup header is written, so the header begins the
-            // new log.
-            this.messageLoggerManager.RotateLoggers();
-            this.WriteStartupLogHeader();
+                // Loggers are rotated before the startup header is written, so the header begins the
+                // new log.
+                this.messageLoggerManager.RotateLoggers();
+                this.WriteStartupLogHeader();
             
-            List<DirectoryInfo> resourceDirs = new List<DirectoryInfo>();
-            if (this.inProcUseResDirsFromRegistry)
-            {
-                try
+                List<DirectoryInfo> resourceDirs = new List<DirectoryInfo>();
+                if (this.inProcUseResDirsFromRegistry)
                 {
-                    resourceDirs.AddRange(MessageResourceCollector.GetResourceDirectories(true));
+                    try
+                    {
+                        resourceDirs.AddRange(MessageResourceCollector.GetResourceDirectories(true));
+                    }
+                    catch (Exception ex)
+                    {
+                        // preserve the message, that is generated when invalid app configurations are present
+                        this.InternalRawSubmit(string.Format("Unknown exception when resolving message resource directories: {0}", ex.Message), Severity.Error, 0);
+                    }               
                 }
-                catch (Exception ex)
+
+                // Directories given by the caller or added through AddResourcePath before
+                // initialization are loaded after the registry ones.
+                if (this.resDirs != null)
                 {
-                    // preserve the message, that is generated when invalid app configurations are present
-                    this.InternalRawSubmit(string.Format("Unknown exception when resolving message resource directories: {0}", ex.Message), Severity.Error, 0);
-                }               
-            }
+                    resourceDirs.AddRange(MessageResourceCollector.GetResourceDirectories(this.resDirs));
+                }
 
-            // Directories given by the caller or added through AddResourcePath before
-            // initialization are loaded after the registry ones.
-            if (this.resDirs != null)
-            {
-                resourceDirs.AddRange(MessageResourceCollector.GetResourceDirectories(this.resDirs));
+                foreach (DirectoryInfo directory in resourceDirs)
+                {
+                    this.InternalAddResourcePath(directory.FullName);
+                }
+                this.tracer.TraceMessage("Service startup parameter-> LogFullPath:{0}, MaxLogFileSize:{1}", 
+                        this.DefaultLogFile, this.settings.MaxLogFileSize);
+                this.tracer.TraceMessage("Init inproc service done.");
             }
-
-            foreach (DirectoryInfo directory in resourceDirs)
-            {
-                this.InternalAddResourcePath(directory.FullName);
-            }
-            this.tracer.TraceMessage("Service startup parameter-> LogFullPath:{0}, MaxLogFileSize:{1}", 
-                    this.DefaultLogFile, this.settings.MaxLogFileSize);
-            this.tracer.TraceMessage("Init inproc service done.");
         }
 
         /// <summary>
@@ -818,8 +818,9 @@ namespace torneTec.Common.MessageHandler
                     newMessage = this.CreateAndLogMessage(messageData, parent, logging, serialize);
                     if (messageData.CreateStub)
                     {
-                        // Unlike SubmitMessages, a single submitted stub is added without applying
-                        // the reference weight.
+                        // As in SubmitMessages, the stub's reference weight is applied before it is
+                        // added.
+                        (newMessage as IMessageRefCount).ApplyRefWeight(MessageServiceConfiguration.MessageRefWeight);
                         this.messageMap.Add(newMessage);
                     }
                 }
@@ -835,8 +836,7 @@ namespace torneTec.Common.MessageHandler
         {
             // In-process submission completes deferred initialization before checking the
             // arguments.
-            if (!this.initialized)
-                this.InProcessFinalInitialization();
+            this.InProcessFinalInitialization();
 
             if (messageData == null)
             {
@@ -1199,7 +1199,8 @@ namespace torneTec.Common.MessageHandler
 
         private void CheckInProcFinalInitialization()
         {
-            if (this.inProcess && !this.initialized)
+            // Not skipped on the flag alone, so a call waits while another thread initializes.
+            if (this.inProcess)
             {
                 this.InProcessFinalInitialization();
             }
@@ -1267,8 +1268,7 @@ namespace torneTec.Common.MessageHandler
         public void Dispose()
         {
             Dispose(true);
-            // Finalization is suppressed for the object passed in; the class has no finalizer.
-            GC.SuppressFinalize(true);
+            GC.SuppressFinalize(this);
         }
 
         private void Dispose(bool disposing)

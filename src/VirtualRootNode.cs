@@ -522,11 +522,13 @@ namespace torneTec.Common.MessageHandler
             // of the length.
             string childs = String.Empty;
             int i = 1;
-            // The children are enumerated without the lock, so a concurrent add or remove can make
-            // this throw.
-            foreach (IMessage m in this.children)
+            // The children are enumerated under the list lock, as they are changed.
+            lock (children)
             {
-                childs = childs + String.Format("[C{0}={1}]", i++, m);
+                foreach (IMessage m in this.children)
+                {
+                    childs = childs + String.Format("[C{0}={1}]", i++, m);
+                }
             }
             return String.Format(System.Globalization.CultureInfo.InvariantCulture,
                 "{0}:Id={1}|RefCount={2}|ParentId={3}|Timestamp={4}|ProcessId={5}|ThreadId={6}|StackId={7}|Children=[{8}]",

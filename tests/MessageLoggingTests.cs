@@ -42,6 +42,10 @@ namespace torneTec.Common.MessageHandler.Tests
         public void ClearLogFileMovesLogAside()
         {
             MessageService service = this.StartRemote();
+            service.RegisterClient(1);
+            service.RegisterClient(42);
+            service.AddMessageLogger(42, "Client", German, new FileInfo(Path.Combine(this.Folder, "client.log")));
+            service.UnregisterClient(42);
             service.ClearLogFile();
             service.SubmitMessage(Storage(FileMissing, "a.txt"), English, true, false);
 
@@ -50,6 +54,8 @@ namespace torneTec.Common.MessageHandler.Tests
             Assert.DoesNotContain(new string('=', 70), ReadLog(this.EnglishLogFile));
             Assert.DoesNotContain(new string('=', 70), ReadLog(this.LogFile));
             Assert.Contains("File a.txt is missing.", ReadLog(this.LogFile));
+            // The log file of a client that is gone is closed, so it is not moved aside.
+            Assert.False(File.Exists(Path.Combine(this.Folder, "client_old.log")));
         }
 
         [Fact]

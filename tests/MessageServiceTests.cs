@@ -120,7 +120,9 @@ namespace torneTec.Common.MessageHandler.Tests
             MessageDataStorage kept = Storage(FileMissing, "a");
             MessageDataStorage released = Storage(FileMissing, "b");
             MessageDataStorage late = Storage(FileMissing, "c");
+            MessageDataStorage single = Storage(FileMissing, "d");
             service.SubmitMessages(new[] { kept, released }, English, false, false);
+            service.SubmitMessage(single, English, false, false);
             service.ApplyRefWeight(Proxy(kept));
 
             // The release of a message not yet in the map waits for it.
@@ -128,7 +130,8 @@ namespace torneTec.Common.MessageHandler.Tests
             {
                 new KeyValuePair<IProxyMessageInfo, int>(Proxy(kept), 50),
                 new KeyValuePair<IProxyMessageInfo, int>(Proxy(released), 50),
-                new KeyValuePair<IProxyMessageInfo, int>(Proxy(late), 50)
+                new KeyValuePair<IProxyMessageInfo, int>(Proxy(late), 50),
+                new KeyValuePair<IProxyMessageInfo, int>(Proxy(single), 25)
             });
             Thread.Sleep(300);
             service.SubmitMessages(new[] { late }, English, false, false);
@@ -137,6 +140,8 @@ namespace torneTec.Common.MessageHandler.Tests
             Assert.True(WaitFor(() => query(late) == QueryResult.MessageNotFoundInMessageContainer));
             Assert.Equal(QueryResult.MessageNotFoundInMessageContainer, query(released));
             Assert.Equal(QueryResult.Success, query(kept));
+            // A single submitted stub holds the same weight, so releasing half of it keeps it.
+            Assert.Equal(QueryResult.Success, query(single));
         }
 
         [Fact]

@@ -155,19 +155,18 @@ namespace torneTec.Common.MessageHandler.Filter
 
             List<IMessageInfo> filteredMessages = new List<IMessageInfo>();
 
-            try
+            foreach (IMessageInfo message in  messages) 
             {
-                foreach (IMessageInfo message in  messages) 
+                try
                 {
-                    // If the rule throws, the loop stops and only the messages already accepted
-                    // are passed on, after the error is logged.
+                    // If the rule throws, the error is logged and only that message is left out.
                     if (filterRule.ExecuteFilter (message.Language, message.Message))
                         filteredMessages.Add (message);
                 }
-            }
-            catch (Exception e)
-            {
-                LogMessage (String.Format ("Exception while executing new message filter id {0}: {1}", filterId, e.Message), Severity.Error);
+                catch (Exception e)
+                {
+                    LogMessage (String.Format ("Exception while executing new message filter id {0}: {1}", filterId, e.Message), Severity.Error);
+                }
             }
 
             ProcessNewMessages (filteredMessages);

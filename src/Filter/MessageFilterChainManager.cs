@@ -387,7 +387,7 @@ namespace torneTec.Common.MessageHandler.Filter
                 this.filterThread = new Thread(this.StartFilter);
                 this.filterThread.Name = "NewMessageFilter";
                 // A background thread does not keep the process alive; the loop in StartFilter
-                // never exits on its own.
+                // runs until Dispose.
                 this.filterThread.IsBackground = true;
                 this.filterThread.Start();
             }
@@ -418,12 +418,13 @@ namespace torneTec.Common.MessageHandler.Filter
         /// </summary>
         void StartFilter()
         {
-            while (true)
+            while (!this.disposed)
             {
-                // Blocks until AddMessage or AddMessages signals that messages were queued.
+                // Blocks until AddMessage or AddMessages signals that messages were queued, or
+                // Dispose ends the loop.
                 this.waitHandle.WaitOne();
 
-                if (this.rootFilter.CanExecute)
+                if (!this.disposed && this.rootFilter.CanExecute)
                 {
                     try
                     {
@@ -474,8 +475,14 @@ namespace torneTec.Common.MessageHandler.Filter
             }
             finally
             {
-                // Cleared even when a filter throws, so a later AddMessage can start a new pass.
-                this.isFiltering = false;
+                // Cleared even when a filter throws, so a later AddMessage can start a new pass. It
+                // is cleared under the lock, and a message queued after the last check signals a
+                // new pass, since its AddMessage did not.
+                lock (this.syncRoot)
+                {
+                    this.isFiltering = !this.inProc && this.messageQueue.Count > 0;
+                    if (this.isFiltering) this.waitHandle.Set();
+                }
                 tracer.TraceMessage("End NewMessageFilter loop");
             }
         }
@@ -512,8 +519,8 @@ namespace torneTec.Common.MessageHandler.Filter
         {       
             if (disposing)
             {
-                // A second Dispose call returns here. Only the wait handle is released; the filter
-                // thread is not stopped.
+                // A second Dispose call returns here. The filter thread is woken to end its loop
+                // and joined before the wait handle is released.
                 if (disposed) return;
 
                 try
@@ -521,6 +528,8 @@ namespace torneTec.Common.MessageHandler.Filter
                     this.disposed = true;
                     if (this.waitHandle != null)
                     {
+                        this.waitHandle.Set();
+                        this.filterThread.Join();
                         this.waitHandle.Close();
                         this.waitHandle = null;
                     }
