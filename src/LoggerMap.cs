@@ -38,8 +38,7 @@ namespace torneTec.Common.MessageHandler
             }
             else
             {
-                KeyValuePair<LoggerInfo, Dictionary<int, bool>> ss = this.loggers[logFile];
-                loggerInfo = ss.Key;
+                loggerInfo = this.loggers[logFile].Key;
                 // Registering the same process twice is harmless: the set keys on the id, so it
                 // still counts once.
                 this.loggers[logFile].Value[processId] = true;

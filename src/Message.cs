@@ -253,8 +253,7 @@ namespace torneTec.Common.MessageHandler
 
         public int ReleaseRefWeight (int refWeight)
         {
-            int curValue = Interlocked.Add (ref refCount, -refWeight);
-            return curValue;
+            return Interlocked.Add (ref refCount, -refWeight);
         }
         #endregion
 
@@ -337,7 +336,7 @@ namespace torneTec.Common.MessageHandler
                 if (refCount != 0)
                 {
                     // this message was send to the controller - we must handle cross domain calls
-                    sourceMessage = new NewSubMessageProxy (this as IMessage);
+                    sourceMessage = new NewSubMessageProxy (this);
                     targetMessage = new NewSubMessageProxy (newMessage);
                 }
 

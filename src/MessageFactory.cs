@@ -39,7 +39,6 @@ namespace torneTec.Common.MessageHandler
         /// <returns>Message</returns>
         public IMessage CreateMessage(Guid id, IMessageDataInternal messageData, IMessage parent)
         {
-            IMessage result = null;
             lock (this.lockObject)
             {
                 // The id is drawn and the counter advanced under one lock, so no two threads get
@@ -54,8 +53,7 @@ namespace torneTec.Common.MessageHandler
                 }
             }
             // Built outside the lock; only the counter needs to be serialized.
-            result = new Message(this.resourceContainer, parent, messageData, id);
-            return result;
+            return new Message(this.resourceContainer, parent, messageData, id);
         }
 
         /// <summary>
@@ -71,8 +69,7 @@ namespace torneTec.Common.MessageHandler
             // assign the given stackid to the message
             messageData.SetStackId(stackId);
             // The caller supplies the id, and the counter is neither read nor advanced.
-            IMessage result = new Message(this.resourceContainer, parent, messageData, id);            
-            return result;
+            return new Message(this.resourceContainer, parent, messageData, id);
         }
 
         /// <summary>
@@ -156,7 +153,6 @@ namespace torneTec.Common.MessageHandler
         {
             // data must not be null; a null Data throws on SetStackId.
             IMessageDataInternal idata = data.Data;
-            IMessage result = null;
             lock (this.lockObject)
             {
                 idata.SetStackId(this.currentStackID);
@@ -166,8 +162,7 @@ namespace torneTec.Common.MessageHandler
                     this.currentStackID = 0x1000;   // 4096 (0x1000) reserve first 4096 ids for in processcomponents like 'trace'
                 }
             }
-            result = new Message(this.resourceContainer, parent, idata, data.Id);            
-            return result;
+            return new Message(this.resourceContainer, parent, idata, data.Id);
         }
 
         /// <summary>
@@ -176,7 +171,6 @@ namespace torneTec.Common.MessageHandler
         public IMessage CreateVirtualMessage(IMessageDataStorage data)
         {            
             IMessageDataInternal idata = data.Data;
-            IMessage result = null;
             // create a unique id (stackid) for this message only if it has underlying data
             if (idata != null)
             {
@@ -191,10 +185,9 @@ namespace torneTec.Common.MessageHandler
                 }                    
             }
             // Without data the virtual root gets the values and stack id of a new one.
-            result = idata != null
+            return idata != null
                 ? new VirtualRootNode(data.Id, idata.TimeStamp, idata.ProcessId, idata.ThreadId, idata)
                 : this.CreateVirtualMessage(data.Id, DateTime.Now, this.processId, Thread.CurrentThread.ManagedThreadId);
-            return result;
         }
         #endregion IMessageFactory Members
 

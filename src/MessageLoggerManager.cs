@@ -44,7 +44,7 @@ namespace torneTec.Common.MessageHandler
 		/// with the default log file name and the maximum log file size (500 KB).
 		/// </summary>
 		[SecurityPermission (SecurityAction.LinkDemand)]
-		public MessageLoggerManager () : this((string)null, 500)
+		public MessageLoggerManager () : this(null, 500)
 		{
 		}
 
@@ -525,7 +525,7 @@ namespace torneTec.Common.MessageHandler
                                                 0,
                                                 0,
                                                 text,
-                                                (UInt32)0,
+                                                0,
                                                 Thread.CurrentThread.ManagedThreadId);
 
                     // Recursion stops because the process is now in the map, so the nested call
@@ -639,14 +639,12 @@ namespace torneTec.Common.MessageHandler
 		private MessageLogger CreateLogger (string logFile, int processId)
 		{
             LoggerInfo info;
-            MessageLogger logger;
 			lock (this.lockObject)
 			{
 				info = this.loggers.Create(logFile, maxFileSize, processId);
 			}
 
-           logger = new MessageLogger(info, this);
-		   return logger;
+           return new MessageLogger(info, this);
 		}
 
         public void RotateLogfiles(bool serviceStartUp)

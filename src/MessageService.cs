@@ -931,7 +931,6 @@ namespace torneTec.Common.MessageHandler
 
         public ServiceQueryResult UpdateMessageData(IProxyMessageInfo message, VoidFunctor<IMessage, object> updateFunc, object newValue)
         {
-            object result = null;
             // A null update function yields Part_of_Result with nothing changed.
             QueryResult resultCode = QueryResult.Part_of_Result;
             if (updateFunc != null)
@@ -951,7 +950,7 @@ namespace torneTec.Common.MessageHandler
                     }
                 }
             }
-            return new ServiceQueryResult(resultCode, result);
+            return new ServiceQueryResult(resultCode, null);
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace torneTec.Common.MessageHandler
         /// <summary>
         /// Flag if debug is enabled (not persistent).
         /// </summary>
-        [torneTec.Common.MessageHandler.Storage.ConfigElement()]
+        [Storage.ConfigElement()]
         public bool Debug = false;
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace torneTec.Common.MessageHandler
     {
         private class RootFilterRule : IFilterRule 
         {
-            public bool ExecuteFilter (System.Globalization.CultureInfo language, IMessage message)
+            public bool ExecuteFilter (CultureInfo language, IMessage message)
             {
                 return true; // always
             }

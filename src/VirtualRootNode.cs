@@ -5,6 +5,7 @@ namespace torneTec.Common.MessageHandler
     using System.Diagnostics;
     using System.Globalization;
     using System.Collections.Generic;
+    using torneTec.Common.MessageHandler.Storage;
 
     /// <summary>
     /// Represents a virtual root node message
@@ -12,7 +13,7 @@ namespace torneTec.Common.MessageHandler
     /// <seealso cref="IMessage" />
     [Serializable()]
     [DebuggerDisplay("Id={Id}; RefCount={CurrentRefCount}; Parent={Parent}; ChildCount={Children.Count}")]
-    public sealed class VirtualRootNode : IMessage, torneTec.Common.MessageHandler.Storage.IMessageDataInternal, IMessageData, IMessageRefCount, torneTec.Common.MessageHandler.Storage.IMessageInternal, IEquatable<VirtualRootNode>
+    public sealed class VirtualRootNode : IMessage, IMessageDataInternal, IMessageData, IMessageRefCount, IMessageInternal, IEquatable<VirtualRootNode>
     {
         #region Attributes
 
@@ -36,7 +37,7 @@ namespace torneTec.Common.MessageHandler
         /// Optional backing data; when null, the node serves as its own IMessageData through the
         /// Data property.
         /// </summary>
-        private torneTec.Common.MessageHandler.Storage.IMessageDataInternal messageData;
+        private IMessageDataInternal messageData;
         #endregion Attributes
 
         #region ctor
@@ -58,7 +59,7 @@ namespace torneTec.Common.MessageHandler
         /// <param name="processId">The process identifier of this virtual root message node</param>
         /// <param name="threadId">The thread identifier of this virtual root message node</param>
         /// <param name="data">The <see cref="IMessageData"/> provided for a virtual root node</param>
-        public VirtualRootNode(Guid id, DateTime timeStamp, int processId, int threadId, torneTec.Common.MessageHandler.Storage.IMessageDataInternal data)
+        public VirtualRootNode(Guid id, DateTime timeStamp, int processId, int threadId, IMessageDataInternal data)
         {
             // This overload keeps the supplied data, so Data returns it instead of the node
             // itself.
@@ -108,12 +109,12 @@ namespace torneTec.Common.MessageHandler
         {
             // The same resource text is returned for every language; the argument is not used for
             // lookup here.
-            return torneTec.Common.MessageHandler.Properties.Resources.VirtualMessage;
+            return Properties.Resources.VirtualMessage;
         }
 
         public string GetMessageText(CultureInfo language, bool preserveLinkParameter)
         {
-            return torneTec.Common.MessageHandler.Properties.Resources.VirtualMessage;
+            return Properties.Resources.VirtualMessage;
         }
 
         /// <summary>
@@ -154,7 +155,7 @@ namespace torneTec.Common.MessageHandler
             }
 
             // do insertion
-            torneTec.Common.MessageHandler.Storage.IMessageInternal mi = message as torneTec.Common.MessageHandler.Storage.IMessageInternal;
+            IMessageInternal mi = message as IMessageInternal;
             // The internal setter is preferred because the public Parent setter can be a no-op, as
             // it is on this class.
             if (mi != null)
@@ -192,7 +193,7 @@ namespace torneTec.Common.MessageHandler
 
             if (removed)
             {
-                torneTec.Common.MessageHandler.Storage.IMessageInternal mi = message as torneTec.Common.MessageHandler.Storage.IMessageInternal;
+                IMessageInternal mi = message as IMessageInternal;
                 if (mi != null)
                 {
                     // The parent link is cleared only after a successful removal, so a message
@@ -230,7 +231,7 @@ namespace torneTec.Common.MessageHandler
         /// <summary>
         /// Gets the children read-only list
         /// </summary>
-        public System.Collections.Generic.IList<IMessage> Children
+        public IList<IMessage> Children
         {
             // Exposed read-only; callers cannot add or remove, only this class can through the
             // internal methods.
@@ -424,7 +425,7 @@ namespace torneTec.Common.MessageHandler
         {
             // note: the virtual root node is no proxy, the method of 'configuration > proxy > client > 'MessageRefWeight' makes only sense for the
             //       proxy. The proxy object represents a list of sub nodes 
-            System.Threading.Interlocked.Add(ref this.refCount, (2 * MessageHandler.MessageServiceConfiguration.MessageRefWeight - 1));
+            Interlocked.Add(ref this.refCount, (2 * MessageServiceConfiguration.MessageRefWeight - 1));
         }
 
         /// <summary>
@@ -438,7 +439,7 @@ namespace torneTec.Common.MessageHandler
         public void ApplyRefWeight(int addRefWeight)
         {
             // Adds the given weight as is; a 0 leaves the count unchanged.
-            System.Threading.Interlocked.Add(ref this.refCount, addRefWeight);
+            Interlocked.Add(ref this.refCount, addRefWeight);
         }
 
         /// <summary>
@@ -471,7 +472,7 @@ namespace torneTec.Common.MessageHandler
         {
             // Returns the new count so the caller can tell when it reaches 0 and the owner should
             // dispose.
-            return System.Threading.Interlocked.Add(ref this.refCount, -refWeight);
+            return Interlocked.Add(ref this.refCount, -refWeight);
         }
         #endregion IMessageRefCount Members
 
@@ -530,7 +531,7 @@ namespace torneTec.Common.MessageHandler
                     childs = childs + String.Format("[C{0}={1}]", i++, m);
                 }
             }
-            return String.Format(System.Globalization.CultureInfo.InvariantCulture,
+            return String.Format(CultureInfo.InvariantCulture,
                 "{0}:Id={1}|RefCount={2}|ParentId={3}|Timestamp={4}|ProcessId={5}|ThreadId={6}|StackId={7}|Children=[{8}]",
                 this.GetType(), this.id, this.refCount, (this.parent != null) ? this.parent.Id : Guid.Empty, this.timeStamp, this.processId, this.threadId, this.stackId, childs);
         }
@@ -603,8 +604,8 @@ namespace torneTec.Common.MessageHandler
                 // argument are then wrapped in NewSubMessageProxy before being sent.
                 if (this.refCount != 0)
                 {
-                    senderproxy = new torneTec.Common.MessageHandler.Storage.NewSubMessageProxy(this);
-                    messagerproxy = new torneTec.Common.MessageHandler.Storage.NewSubMessageProxy(newMessage);
+                    senderproxy = new NewSubMessageProxy(this);
+                    messagerproxy = new NewSubMessageProxy(newMessage);
                 }
                 OnNewSubMessage(senderproxy, new MessageEventArgs(messagerproxy));
             }
