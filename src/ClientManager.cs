@@ -66,7 +66,7 @@ namespace torneTec.Common.MessageHandler
         /// <summary>
         /// Initializes this instance
         /// </summary>
-        public ClientManager() : this(TimeSpan.FromMinutes(15), TimeSpan.FromSeconds(0), TimeSpan.FromSeconds(180), null)
+        public ClientManager() : this(TimeSpan.FromMinutes(15), TimeSpan.Zero, TimeSpan.FromSeconds(180), null)
         {
         }
 

@@ -33,7 +33,7 @@ namespace torneTec.Common.MessageHandler
         /// <summary>
         /// Initializes a new instance of the <see cref="MessageMap"/> class.
         /// </summary>
-        public MessageMap() : this(TimeSpan.FromMilliseconds(0)) { }
+        public MessageMap() : this(TimeSpan.Zero) { }
 
 
         /// <summary>
