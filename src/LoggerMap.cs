@@ -31,10 +31,10 @@ namespace torneTec.Common.MessageHandler
             // so maxFileSize from later calls is ignored.
             if (!this.loggers.ContainsKey(logFile))
             {
-                Dictionary<int, bool> pID = new Dictionary<int, bool>();
-                pID[processId] = true;
+                Dictionary<int, bool> processIds = new Dictionary<int, bool>();
+                processIds[processId] = true;
                 loggerInfo = new LoggerInfo(logFile, maxFileSize, new object());
-                this.loggers.Add(logFile, new KeyValuePair<LoggerInfo, Dictionary<int, bool>>(loggerInfo , pID));
+                this.loggers.Add(logFile, new KeyValuePair<LoggerInfo, Dictionary<int, bool>>(loggerInfo , processIds));
             }
             else
             {
@@ -68,11 +68,11 @@ namespace torneTec.Common.MessageHandler
             foreach (KeyValuePair<string, KeyValuePair<LoggerInfo, Dictionary<int, bool>>> kvp in this.loggers)
             {
                 
-                var dictPId = kvp.Value.Value;
-                if (dictPId.ContainsKey(processId))
+                var processIds = kvp.Value.Value;
+                if (processIds.ContainsKey(processId))
                 {
-                    dictPId.Remove(processId);
-                    if (dictPId.Count == 0)
+                    processIds.Remove(processId);
+                    if (processIds.Count == 0)
                     {
                         removeLogger.Add(kvp.Key);
                     }

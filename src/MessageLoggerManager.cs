@@ -17,7 +17,7 @@ namespace torneTec.Common.MessageHandler
     public class MessageLoggerManager : IDisposable
 	{
         //Collection of maps for this process first key is process id, second key is language ID.
-        private Dictionary <int, Dictionary<string, List<MessageLogger>>> list = new Dictionary<int, Dictionary<string, List<MessageLogger>>>();
+        private Dictionary <int, Dictionary<string, List<MessageLogger>>> processLoggers = new Dictionary<int, Dictionary<string, List<MessageLogger>>>();
 		/// <summary>
 		/// Owns the open LoggerInfo writers; the nested dictionary above only maps process and
 		/// language to MessageLogger wrappers.
@@ -212,17 +212,17 @@ namespace torneTec.Common.MessageHandler
             {
                 // the order of locks are important:
                 // Lock (this.lockObject)
-                // foreach (MessageLogger messageLogger in this.list)
+                // foreach (MessageLogger messageLogger in this.processLoggers)
                 // {
                 //   Lock (messageLogger)
                 // }
                 lock (this.lockObject)
                 {
                     // Creates the default and English loggers for an unknown process, so
-                    // list[processId] below never throws a missing key.
+                    // processLoggers[processId] below never throws a missing key.
                     this.EnsureDefaultLoggerSet(processId, MessageService.EnCulture, true);
 
-                    foreach (KeyValuePair <string,List <MessageLogger>> kv in list[processId])
+                    foreach (KeyValuePair <string,List <MessageLogger>> kv in processLoggers[processId])
                     {
                         Thread.CurrentThread.CurrentCulture = new CultureInfo(kv.Key);
 
@@ -267,7 +267,7 @@ namespace torneTec.Common.MessageHandler
                         this.EnsureDefaultLoggerSet(processId, MessageService.EnCulture, true);
                         // Index 0 is always the default logger created by EnsureDefaultLoggerSet;
                         // the plain write itself happens outside the manager lock.
-                        en = this.list[processId]["en-US"][0];
+                        en = this.processLoggers[processId]["en-US"][0];
                     }
                     
                     if (en != null)
@@ -283,7 +283,7 @@ namespace torneTec.Common.MessageHandler
                         List<MessageLogger> loggerList;
                         // A language that differs from the process's first language and is not
                         // en-US has no entry, so this throws and is swallowed by the catch.
-                        loggerList = list[processId][language.Name];
+                        loggerList = processLoggers[processId][language.Name];
                         if (loggerList != null)
                         {
                             // Starts at 1, so the default logger at index 0 of this language list
@@ -320,7 +320,7 @@ namespace torneTec.Common.MessageHandler
                 lock (this.lockObject)
                 {
                     this.EnsureDefaultLoggerSet(processId, MessageService.EnCulture, true);
-                    foreach(KeyValuePair<string,List<MessageLogger>> kv in list[processId])
+                    foreach(KeyValuePair<string,List<MessageLogger>> kv in processLoggers[processId])
                     {
                         foreach (MessageLogger logger in kv.Value)
                         {
@@ -342,7 +342,7 @@ namespace torneTec.Common.MessageHandler
             {
                 // the order of locks are important:
                 // lock (this.lockObject)
-                // foreach (MessageLogger messageLogger in this.list)
+                // foreach (MessageLogger messageLogger in this.processLoggers)
                 // {
                 //   Lock (messageLogger)
                 // }
@@ -350,7 +350,7 @@ namespace torneTec.Common.MessageHandler
                 {
                     this.EnsureDefaultLoggerSet(processId, MessageService.EnCulture, true);
 
-                    foreach (KeyValuePair<string,List<MessageLogger>> kv in list[processId])
+                    foreach (KeyValuePair<string,List<MessageLogger>> kv in processLoggers[processId])
                     {
                         Thread.CurrentThread.CurrentCulture = new CultureInfo(kv.Key);
 
@@ -375,7 +375,7 @@ namespace torneTec.Common.MessageHandler
 
                 // the order of locks are important:
                 // lock (this.lockObject)
-                // foreach (MessageLogger messageLogger in this.list)
+                // foreach (MessageLogger messageLogger in this.processLoggers)
                 // {
                 //   Lock (messageLogger)
                 // }
@@ -383,9 +383,9 @@ namespace torneTec.Common.MessageHandler
                 {
                     // Unlike the header, no default loggers are created here, so an unknown
                     // process gets no terminator.
-                    if (list.ContainsKey(processId))
+                    if (processLoggers.ContainsKey(processId))
                     {
-                        foreach (KeyValuePair<string, List<MessageLogger>> kv in list[processId])
+                        foreach (KeyValuePair<string, List<MessageLogger>> kv in processLoggers[processId])
                         {
                             Thread.CurrentThread.CurrentCulture = new CultureInfo(kv.Key);
 
@@ -415,14 +415,14 @@ namespace torneTec.Common.MessageHandler
             bool retVal;
             lock (this.lockObject)
             {
-                retVal = list.ContainsKey(processId);
+                retVal = processLoggers.ContainsKey(processId);
             }
             return retVal;
         }
 
         /// <summary>
         /// The language must be the one passed first or en-US, or another added before;
-        /// list[processId] always exists after AddDefaultLogger.
+        /// processLoggers[processId] always exists after AddDefaultLogger.
         /// </summary>
         public void AddMessageLogger(int processId, CultureInfo language, FileInfo logFile)
         {
@@ -433,7 +433,7 @@ namespace torneTec.Common.MessageHandler
             AddDefaultLogger(processId, language);
             lock (this.lockObject)
             {
-                Dictionary<string, List<MessageLogger>> mapForProcess = list[processId];
+                Dictionary<string, List<MessageLogger>> mapForProcess = processLoggers[processId];
                 if (!mapForProcess.ContainsKey(language.Name))
                 {
                     mapForProcess.Add(language.Name, new List<MessageLogger>());
@@ -451,7 +451,7 @@ namespace torneTec.Common.MessageHandler
             {
                 lock (this.lockObject)
                 {
-                    list.Remove(processId);
+                    processLoggers.Remove(processId);
                     // Closes the files that no other process uses, as RemoveAllLoggers does.
                     loggers.Remove(processId);
                 }
@@ -465,20 +465,20 @@ namespace torneTec.Common.MessageHandler
             List<int> id2Remove = new List<int>();
             lock (this.lockObject)
             {
-                foreach (int key in list.Keys)
+                foreach (int key in processLoggers.Keys)
                 {
                     if (key != currentProcessId)
                     {
                         id2Remove.Add(key);
-                        // Removing from loggers while iterating list.Keys is allowed because only
-                        // list is being enumerated.
+                        // Removing from loggers while iterating processLoggers.Keys is allowed
+                        // because only processLoggers is being enumerated.
                         loggers.Remove(key);
                     }
                 }
 
                 foreach (int key in id2Remove)
                 {
-                    list.Remove(key);
+                    processLoggers.Remove(key);
                 }
             }
         }
@@ -489,21 +489,21 @@ namespace torneTec.Common.MessageHandler
         /// </summary>
         private bool EnsureDefaultLoggerSet(int processId, CultureInfo language, bool logError)
         {
-            bool retVal = list.ContainsKey(processId);
+            bool retVal = processLoggers.ContainsKey(processId);
 
             if (!retVal)
             {
-                list.Add(processId, new Dictionary<string, List<MessageLogger>>());
-                list[processId].Add(language.Name, new List<MessageLogger>());
+                processLoggers.Add(processId, new Dictionary<string, List<MessageLogger>>());
+                processLoggers[processId].Add(language.Name, new List<MessageLogger>());
                 // When the first language is en-US, both default loggers land in the same list,
                 // the default file at index 0 and the English file at index 1.
                 if (language.Name != "en-US")
                 {
-                    list[processId].Add("en-US", new List<MessageLogger>());
+                    processLoggers[processId].Add("en-US", new List<MessageLogger>());
                 }
 
-                list[processId][language.Name].Add(this.CreateLogger(defaultLogFile, processId));
-                list[processId]["en-US"].Add(this.CreateLogger(defaultEngLogFile, processId));
+                processLoggers[processId][language.Name].Add(this.CreateLogger(defaultLogFile, processId));
+                processLoggers[processId]["en-US"].Add(this.CreateLogger(defaultEngLogFile, processId));
 
                 if (logError)
                 {

@@ -171,10 +171,10 @@ namespace torneTec.Common.MessageHandler
         private IEnumerable<IMessage> DoDeserializeMessages(bool onlyRootMessages, IMessage parent, XmlReader reader)
         {
             List<IMessage> messages = new List<IMessage>();
-            Dictionary<Guid, IMessage> knowMessageMap = new Dictionary<Guid, IMessage>();
+            Dictionary<Guid, IMessage> knownMessageMap = new Dictionary<Guid, IMessage>();
 
             if (parent != null)
-                knowMessageMap.Add(parent.Id, parent);
+                knownMessageMap.Add(parent.Id, parent);
 
             reader.MoveToContent();
             do
@@ -202,7 +202,7 @@ namespace torneTec.Common.MessageHandler
                     IMessage messageParent;
                     // Only parents read earlier in the file or passed in are found; otherwise the
                     // parent stays null and the message is read as a root.
-                    knowMessageMap.TryGetValue(messageParentGuid, out messageParent);
+                    knownMessageMap.TryGetValue(messageParentGuid, out messageParent);
 
                     // In root-only mode a message is kept if its parent is unknown or is itself a
                     // root, so the top two levels are kept.
@@ -224,14 +224,14 @@ namespace torneTec.Common.MessageHandler
                         if (message != null)
                         {
                             messages.Add(message);
-                            knowMessageMap[messageGuid] = message;
+                            knownMessageMap[messageGuid] = message;
                         }
                     }
                     else
                     {
                         // A skipped message stands for its parent, so its descendants are skipped
                         // too instead of being read as roots.
-                        knowMessageMap[messageGuid] = messageParent;
+                        knownMessageMap[messageGuid] = messageParent;
                     }
                 }
             } while (reader.ReadToNextSibling("Message"));

@@ -52,9 +52,9 @@ namespace torneTec.Common.MessageHandler
 
             if (localHandler != null)
             {
-                Delegate[] delagates = localHandler.GetInvocationList();
+                Delegate[] delegates = localHandler.GetInvocationList();
 
-                foreach (Delegate del in delagates)
+                foreach (Delegate del in delegates)
                 {
                     EventHandler<TEventArgs> d = del as EventHandler<TEventArgs>;
                     if (d != null)

@@ -598,16 +598,16 @@ namespace torneTec.Common.MessageHandler
         {
             if (this.newSubMessage != null && this.newSubMessage.NotNull)
             {
-                IMessage senderproxy = this;
-                IMessage messagerproxy = newMessage;
+                IMessage senderProxy = this;
+                IMessage messageProxy = newMessage;
                 // A nonzero reference count means the node may be shared; both the sender and the
                 // argument are then wrapped in NewSubMessageProxy before being sent.
                 if (this.refCount != 0)
                 {
-                    senderproxy = new NewSubMessageProxy(this);
-                    messagerproxy = new NewSubMessageProxy(newMessage);
+                    senderProxy = new NewSubMessageProxy(this);
+                    messageProxy = new NewSubMessageProxy(newMessage);
                 }
-                OnNewSubMessage(senderproxy, new MessageEventArgs(messagerproxy));
+                OnNewSubMessage(senderProxy, new MessageEventArgs(messageProxy));
             }
         }
 

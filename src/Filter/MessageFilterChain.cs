@@ -199,21 +199,21 @@ namespace torneTec.Common.MessageHandler.Filter
                     foreach (IMessageInfo messageInfo in messages)
                     {
                         IMessage message = messageInfo.Message;
-                        IMessageRefCount messageParentRef = message as IMessageRefCount;
-                        if (messageParentRef != null)
+                        IMessageRefCount messageRef = message as IMessageRefCount;
+                        if (messageRef != null)
                         {
                             // Only messages not yet referenced are added to the container, so a
                             // message passing several filters is stored once.
-                            if (messageParentRef.CurrentRefCount == 0)
+                            if (messageRef.CurrentRefCount == 0)
                                 newRemoteMessageSet.Add (message);
-                            messageParentRef.ApplyRefWeight (refWeight * MessageServiceConfiguration.MessageRefWeight);
+                            messageRef.ApplyRefWeight (refWeight * MessageServiceConfiguration.MessageRefWeight);
 
                             if (message.Parent != null)
                             {
-                                IMessageRefCount refCount = message.Parent as IMessageRefCount;
+                                IMessageRefCount parentRef = message.Parent as IMessageRefCount;
                                 // The parent is weighted too so it stays alive while its child is
                                 // being handled remotely.
-                                refCount.ApplyRefWeight (refWeight * MessageServiceConfiguration.MessageRefWeight);
+                                parentRef.ApplyRefWeight (refWeight * MessageServiceConfiguration.MessageRefWeight);
                             }
                         }
                     }
