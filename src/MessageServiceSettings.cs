@@ -16,6 +16,6 @@ namespace torneTec.Common.MessageHandler
         /// This member is used to inform the clients about this condition. Has no real relevance.
         /// </summary>
         [Storage.ConfigElement()]
-        public int MaxLogFileSize = 500; // MB
+        public int MaxLogFileSize = 500; // KB
     }
 }
